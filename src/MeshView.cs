@@ -2102,18 +2102,18 @@ namespace SmartArrangement
                 for (int n = m + 1; n < numPairs; n++)
                 {
                     SPA spa2 = allPairwiseArrangements[n];
-                    double pmatch = M1[spa1.index, spa2.index];
+                    double spaMatch = M1[spa1.index, spa2.index];
                     // Zero entries mean either a pair from the same model or an incompatible pair.
                     // They are skipped, because a distance of 0 would otherwise give the largest
                     // score, exp(0) = 1.
-                    if (Math.Abs(pmatch) < 0.000001)
+                    if (Math.Abs(spaMatch) < 0.000001)
                     {
                         continue;
                     }
 
                     // GetConvolveScore maps a distance d to exp(-d^2/0.02). For example, d = 0.1
                     // gives about 0.61 and d = 0.3 gives about 0.011.
-                    double conv = GetConvolveScore(pmatch);
+                    double conv = GetConvolveScore(spaMatch);
 
                     //for second-order relations
                     for (int i = 0; i < spa1.parrs.Count; i++)

@@ -330,6 +330,13 @@ namespace SmartArrangement
                 Gl.glPopMatrix();
             }
 
+            // The kept strokes, then the one in progress, on top of the model.
+            foreach (List<Vector2d> stroke in allScreenStrokePoints)
+            {
+                DrawStroke(stroke, strokeColor);
+            }
+            DrawStroke(screenStrokePoints, strokeColor);
+
             this.SwapBuffers();
         }
 

@@ -1,0 +1,107 @@
+/* Stand-in for the two Win32 calls NailView.BuildFont makes (gdi32 SelectObject,
+   opengl32 wglUseFontBitmaps), for Mono on X11/GLX. Built into libwinshim.so. */
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
+#include <GL/glx.h>
+
+/* No GDI device contexts here: "selecting" just hands the object back. */
+void *SelectObject(void *hdc, void *obj)
+{
+    (void)hdc;
+    return obj;
+}
+
+/* Advance width of a blank (no ink) glyph of a single-row font, or -1 if it has ink or is absent. */
+static int BlankAdvance(XFontStruct *fs, unsigned c)
+{
+    if (fs == NULL || fs->per_char == NULL || fs->min_byte1 != 0 || fs->max_byte1 != 0
+        || c < fs->min_char_or_byte2 || c > fs->max_char_or_byte2)
+    {
+        return -1;
+    }
+    XCharStruct *cs = &fs->per_char[c - fs->min_char_or_byte2];
+    if (cs->rbearing - cs->lbearing > 0 && cs->ascent + cs->descent > 0)
+    {
+        return -1;
+    }
+    return cs->width;
+}
+
+/* Builds bitmap display lists from the core X font "fixed" into the current context.
+   Returns 1 (TRUE) always; does nothing when no context is current. */
+int wglUseFontBitmaps(void *hdc, unsigned first, unsigned count, unsigned listBase)
+{
+    (void)hdc;
+    Display *dpy = glXGetCurrentDisplay();
+    GLXContext ctx = glXGetCurrentContext();
+    if (dpy == NULL || ctx == NULL)
+    {
+        return 1;
+    }
+
+    /* glXUseXFont needs a current drawable (it makes pixmaps on its screen):
+       bind a throwaway unmapped window of the context's visual if there is none. */
+    Window temp = None;
+    Colormap cmap = None;
+    if (glXGetCurrentDrawable() == None)
+    {
+        int vid = 0;
+        int n = 0;
+        glXQueryContext(dpy, ctx, GLX_VISUAL_ID_EXT, &vid);
+        XVisualInfo tmpl;
+        tmpl.visualid = (VisualID)vid;
+        XVisualInfo *vi = XGetVisualInfo(dpy, VisualIDMask, &tmpl, &n);
+        if (vi == NULL)
+        {
+            return 1;
+        }
+        Window root = RootWindow(dpy, vi->screen);
+        XSetWindowAttributes swa;
+        cmap = XCreateColormap(dpy, root, vi->visual, AllocNone);
+        swa.colormap = cmap;
+        swa.border_pixel = 0;
+        temp = XCreateWindow(dpy, root, 0, 0, 1, 1, 0, vi->depth, InputOutput, vi->visual,
+                             CWColormap | CWBorderPixel, &swa);
+        XFree(vi);
+        glXMakeCurrent(dpy, temp, ctx);
+    }
+
+    Font font = XLoadFont(dpy, "fixed");
+    XFontStruct *fs = XQueryFont(dpy, font);
+    unsigned i = 0;
+    while (i < count)
+    {
+        /* Mesa's glXUseXFont compiles blank glyphs (space) as glBitmap(..., NULL), which flags
+           GL_OUT_OF_MEMORY and loses the advance; build those lists here with a non-NULL bitmap. */
+        int advance = BlankAdvance(fs, first + i);
+        if (advance >= 0)
+        {
+            static const GLubyte noInk = 0;
+            glNewList(listBase + i, GL_COMPILE);
+            glBitmap(0, 0, 0.0f, 0.0f, (GLfloat)advance, 0.0f, &noInk);
+            glEndList();
+            i++;
+            continue;
+        }
+        unsigned j = i + 1;
+        while (j < count && BlankAdvance(fs, first + j) < 0)
+        {
+            j++;
+        }
+        glXUseXFont(font, (int)(first + i), (int)(j - i), (int)(listBase + i));
+        i = j;
+    }
+    if (fs != NULL)
+    {
+        XFreeFontInfo(NULL, fs, 1);
+    }
+    XUnloadFont(dpy, font);
+
+    if (temp != None)
+    {
+        glXMakeCurrent(dpy, None, ctx);
+        XDestroyWindow(dpy, temp);
+        XFreeColormap(dpy, cmap);
+    }
+    return 1;
+}
