@@ -11,22 +11,6 @@ void *SelectObject(void *hdc, void *obj)
     return obj;
 }
 
-/* Advance width of a blank (no ink) glyph of a single-row font, or -1 if it has ink or is absent. */
-static int BlankAdvance(XFontStruct *fs, unsigned c)
-{
-    if (fs == NULL || fs->per_char == NULL || fs->min_byte1 != 0 || fs->max_byte1 != 0
-        || c < fs->min_char_or_byte2 || c > fs->max_char_or_byte2)
-    {
-        return -1;
-    }
-    XCharStruct *cs = &fs->per_char[c - fs->min_char_or_byte2];
-    if (cs->rbearing - cs->lbearing > 0 && cs->ascent + cs->descent > 0)
-    {
-        return -1;
-    }
-    return cs->width;
-}
-
 /* Builds bitmap display lists from the core X font "fixed" into the current context.
    Returns 1 (TRUE) always; does nothing when no context is current. */
 int wglUseFontBitmaps(void *hdc, unsigned first, unsigned count, unsigned listBase)
@@ -67,34 +51,7 @@ int wglUseFontBitmaps(void *hdc, unsigned first, unsigned count, unsigned listBa
     }
 
     Font font = XLoadFont(dpy, "fixed");
-    XFontStruct *fs = XQueryFont(dpy, font);
-    unsigned i = 0;
-    while (i < count)
-    {
-        /* Mesa's glXUseXFont compiles blank glyphs (space) as glBitmap(..., NULL), which flags
-           GL_OUT_OF_MEMORY and loses the advance; build those lists here with a non-NULL bitmap. */
-        int advance = BlankAdvance(fs, first + i);
-        if (advance >= 0)
-        {
-            static const GLubyte noInk = 0;
-            glNewList(listBase + i, GL_COMPILE);
-            glBitmap(0, 0, 0.0f, 0.0f, (GLfloat)advance, 0.0f, &noInk);
-            glEndList();
-            i++;
-            continue;
-        }
-        unsigned j = i + 1;
-        while (j < count && BlankAdvance(fs, first + j) < 0)
-        {
-            j++;
-        }
-        glXUseXFont(font, (int)(first + i), (int)(j - i), (int)(listBase + i));
-        i = j;
-    }
-    if (fs != NULL)
-    {
-        XFreeFontInfo(NULL, fs, 1);
-    }
+    glXUseXFont(font, (int)first, (int)count, (int)listBase);
     XUnloadFont(dpy, font);
 
     if (temp != None)
