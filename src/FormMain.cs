@@ -24,6 +24,7 @@ namespace SmartArrangement
         private ToolStripButton sketchButton;
         private ToolStripButton clearStrokesButton;
         private ToolStripButton strokeColorButton;
+        private Color? strokeColor;
         #endregion
 
         public FormMain()
@@ -132,6 +133,7 @@ namespace SmartArrangement
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
+                    strokeColor = dialog.Color;
                     ForEachNailView(v => v.SetMainStrokeColor(dialog.Color));
                 }
             }
@@ -152,8 +154,13 @@ namespace SmartArrangement
             flowLayoutPanel.Controls.Clear();
         }
 
+        /// <summary>
+        /// A new or reused thumbnail takes the current Sketch state and the chosen stroke colour.
+        /// </summary>
         public void AddMeshView2FlowLayout(NailView view)
         {
+            view.CurrentMode = sketchButton.Checked ? NailView.EnumOperationMode.Sketching : NailView.EnumOperationMode.Viewing;
+            if (strokeColor.HasValue) view.SetMainStrokeColor(strokeColor.Value);
             flowLayoutPanel.Controls.Add(view);
         }
 

@@ -14,36 +14,20 @@ using Xunit;
 
 namespace SmartArrangement.Tests
 {
-    /// <summary>
-    /// A MeshView whose protected mouse handlers a test can call.
-    /// </summary>
-    public class TestMeshView : MeshView
-    {
-        public void Mouse(string what, MouseButtons b, int x, int y)
-        {
-            MouseEventArgs e = new MouseEventArgs(b, 1, x, y, 0);
-            if (what == "down") OnMouseDown(e);
-            else if (what == "move") OnMouseMove(e);
-            else OnMouseUp(e);
-        }
-    }
-
-    public class TestNailView : NailView
-    {
-        public void Mouse(string what, MouseButtons b, int x, int y)
-        {
-            MouseEventArgs e = new MouseEventArgs(b, 1, x, y, 0);
-            if (what == "down") OnMouseDown(e);
-            else if (what == "move") OnMouseMove(e);
-            else OnMouseUp(e);
-        }
-    }
-
     public static class Support
     {
         public static T Field<T>(object o, string name)
         {
             return (T)typeof(MeshView).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        /// <summary>
+        /// Calls the view's protected mouse handler, as a press, move or release would.
+        /// </summary>
+        public static void Mouse(Control c, string what, MouseButtons b, int x, int y)
+        {
+            string name = what == "down" ? "OnMouseDown" : what == "move" ? "OnMouseMove" : "OnMouseUp";
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new MouseEventArgs(b, 1, x, y, 0) });
         }
 
         public static ToolStripItem Item(FormMain form, string text)
