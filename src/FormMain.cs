@@ -123,8 +123,7 @@ namespace SmartArrangement
 
         private void sketchButton_Click(object sender, EventArgs e)
         {
-            NailView.EnumOperationMode mode = sketchButton.Checked ? NailView.EnumOperationMode.Sketching : NailView.EnumOperationMode.Viewing;
-            ForEachNailView(v => v.CurrentMode = mode);
+            ForEachNailView(ApplySketchState);
         }
 
         private void strokeColorButton_Click(object sender, EventArgs e)
@@ -134,9 +133,18 @@ namespace SmartArrangement
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
                     strokeColor = dialog.Color;
-                    ForEachNailView(v => v.SetMainStrokeColor(dialog.Color));
+                    ForEachNailView(ApplySketchState);
                 }
             }
+        }
+
+        /// <summary>
+        /// A thumbnail takes the current Sketch state and, once one is chosen, the stroke colour.
+        /// </summary>
+        private void ApplySketchState(NailView view)
+        {
+            view.CurrentMode = sketchButton.Checked ? NailView.EnumOperationMode.Sketching : NailView.EnumOperationMode.Viewing;
+            if (strokeColor.HasValue) view.SetMainStrokeColor(strokeColor.Value);
         }
 
         private void ForEachNailView(Action<NailView> action)
@@ -154,13 +162,9 @@ namespace SmartArrangement
             flowLayoutPanel.Controls.Clear();
         }
 
-        /// <summary>
-        /// A new or reused thumbnail takes the current Sketch state and the chosen stroke colour.
-        /// </summary>
         public void AddMeshView2FlowLayout(NailView view)
         {
-            view.CurrentMode = sketchButton.Checked ? NailView.EnumOperationMode.Sketching : NailView.EnumOperationMode.Viewing;
-            if (strokeColor.HasValue) view.SetMainStrokeColor(strokeColor.Value);
+            ApplySketchState(view);
             flowLayoutPanel.Controls.Add(view);
         }
 
