@@ -720,9 +720,9 @@ namespace SmartArrangement
                                 {
                                     var nb = edge.start == cur ? edge.end : edge.start;
                 
-                                    // A node's own mirror is excluded, so a run never merges a
-                                    // node with its partner.
-                                    if ((!nb.tag) && nb.symmetry != null && nb!=cur.symmetry&& GetSymmetryIndex(nb) == srcDirIdx)
+                                    // The mirror of any node in the run is excluded, so a run
+                                    // never merges a node with its partner.
+                                    if ((!nb.tag) && nb.symmetry != null && nb!=cur.symmetry&& !_symmNodesRef.Contains(nb.symmetry) && GetSymmetryIndex(nb) == srcDirIdx)
                                     {
                                         queue.Enqueue(nb);
                                         _symmNodesRef.Add(nb);
@@ -1314,9 +1314,9 @@ namespace SmartArrangement
                 if (tar != null)
                 {
                     tar.graph = g;
-                    // This relies on finalConsistentArrangements having one entry per graph, in
-                    // the same order as the graphs.
-                    tar.finalArrangement = finalConsistentArrangements[gindex];
+                    // finalConsistentArrangements has one entry per graph, in the same order as
+                    // the graphs, or is null when no arrangement was found.
+                    tar.finalArrangement = finalConsistentArrangements != null ? finalConsistentArrangements[gindex] : null;
                     tar.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
                     f.AddMeshView2FlowLayout(tar);
                 }
@@ -2251,13 +2251,24 @@ namespace SmartArrangement
             }
             sw.Close();
 
-            // After M1 has fed M2, it is turned in place from distances into similarities. Entries
-            // of 0 become exp(0) = 1 before the final normalisation, so the MRF receives
-            // similarities.
+            // After M1 has fed M2, it is turned in place from distances into similarities, so the
+            // MRF receives similarities. Entries of 0 (same-model or incompatible pairs) stay 0.
+            double[,] M1Dist = (double[,])M1.Clone();
             Convert2SimilarityMat(M1, Sigma2);
+            for (int i = 0; i < numPairs; i++)
+            {
+                for (int j = 0; j < numPairs; j++)
+                {
+                    if (M1Dist[i, j] == 0)
+                    {
+                        M1[i, j] = 0;
+                    }
+                }
+            }
             HelperFunction.NormalizeData(M1);
 
             numFinalColors = -1;
+            finalConsistentArrangements = finalPAs = null;
             // k runs from 2 up to one less than the largest node count of any graph. If maxk is 2
             // or less, the loop does nothing, clusterLabels stays null and numFinalColors stays
             // -1.
@@ -3118,6 +3129,10 @@ namespace SmartArrangement
             if (opt.ModelCategory == ClassName.TOY_PLANE)
             {
                 MAXGRAPHNODESIZE = 8;
+            }
+            else
+            {
+                MAXGRAPHNODESIZE = 10;
             }
             Program.OutputText("NUM_OF_MODELS = " + graphs.Count, true);
             return true;

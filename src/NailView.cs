@@ -22,6 +22,8 @@ namespace SmartArrangement
         public static extern bool wglUseFontBitmaps(IntPtr hDC,[MarshalAs(UnmanagedType.U4)]uint first, [MarshalAs(UnmanagedType.U4)]uint count, [MarshalAs(UnmanagedType.U4)]uint listBase);
         [DllImport("GDI32.DLL", EntryPoint = "SelectObject")]
         public static extern IntPtr SelectObject([In] IntPtr hDC, [In] IntPtr font);
+        [DllImport("GDI32.DLL", EntryPoint = "DeleteObject")]
+        public static extern bool DeleteObject([In] IntPtr obj);
 
         private Color pointColor = Color.Red;
         private Color lineColor = Color.Black;
@@ -73,6 +75,8 @@ namespace SmartArrangement
             // gets back its own state.
             NailView.SelectObject(hDC, oldFont);
             pe.Graphics.ReleaseHdc(hDC);
+            DeleteObject(hFont);
+            font.Dispose();
             if (ret == false)
             {
                 throw new System.Exception();
@@ -226,10 +230,12 @@ namespace SmartArrangement
                     if (currMousePosition == mouseDownPosition) return;
                     Matrix4d currTransformationDelta = ball.GetMatrix();
                     // The drag delta is multiplied on the left, so the newest drag is applied on
-                    // top of all earlier ones.
-                    currTransformation = currTransformationDelta * currTransformation;
+                    // top of all earlier ones. The rotation is shared through MeshView, so the main
+                    // view and every thumbnail are redrawn with it.
+                    MeshView.currTransformation = currTransformationDelta * MeshView.currTransformation;
                     ball.End();
-                    this.Refresh();
+                    Program.GetFormMain().meshView.Refresh();
+                    Program.GetFormMain().meshView.RefreshSubViews();
                     break;
                 case EnumOperationMode.Sketching:
                     switch (e.Button)
@@ -490,7 +496,7 @@ namespace SmartArrangement
             Gl.glPushMatrix();
             Gl.glLoadIdentity();
 
-            Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_LINES);
+            Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_LINE);
             Gl.glDisable(Gl.GL_CULL_FACE);
             // Depth testing is off so strokes always appear on top of the model. Culling and depth
             // testing are turned back on at the end, as InitOpenGL set them.
@@ -596,7 +602,7 @@ namespace SmartArrangement
             }
 
             Gl.glEnable(Gl.GL_LINE_SMOOTH);
-            Gl.glHint(Gl.GL_LINE_SMOOTH, Gl.GL_NICEST);
+            Gl.glHint(Gl.GL_LINE_SMOOTH_HINT, Gl.GL_NICEST);
             Gl.glColor3ub((byte)(0x5c), (byte)(0x5c), (byte)(0x5c));
             Gl.glLineWidth(1f);
             Gl.glBegin(Gl.GL_LINES);

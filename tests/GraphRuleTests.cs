@@ -31,6 +31,18 @@ namespace SmartArrangement.Tests
         }
 
         [Fact]
+        public void ARunReachingTheMirrorOfItsOwnPartIsGroupedWithoutIt()
+        {
+            // Parts 0|1 and 2|3 are mirrored; 2 holds up 0 and also 1, 3 holds up 1.
+            ComponentGraph g = Support.Graph(
+                new[] { new[] { -0.3, 0.5, 0, 0.1, 0.1, 0.1 }, new[] { 0.3, 0.5, 0, 0.1, 0.1, 0.1 },
+                    new[] { -0.1, 0, 0, 0.1, 0.1, 0.1 }, new[] { 0.1, 0, 0, 0.1, 0.1, 0.1 } },
+                new[] { new[] { 0, 1, 2 }, new[] { 2, 3, 2 }, new[] { 2, 0, 1 }, new[] { 2, 1, 1 }, new[] { 3, 1, 1 } });
+            view.SimplifyGraph(g);
+            Assert.Equal(new[] { 0, 1, 2, 3 }, g.nodes.SelectMany(n => Leaves(g, n)).OrderBy(i => i));
+        }
+
+        [Fact]
         public void PartsWithoutLinksAreRemoved()
         {
             ComponentGraph g = Support.Graph(

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -55,7 +56,10 @@ namespace SmartArrangement.Tests
             Match m = Regex.Matches(Output(), @"\[min mrf cost = (.+)\]   \[final K = (\d+)\]").Cast<Match>().Last();
             double cost = double.Parse(m.Groups[1].Value, CultureInfo.CurrentCulture);
             int k = int.Parse(m.Groups[2].Value);
-            Assert.True(cost < 1000 && k >= 2);
+            // 4 for the models' own arrangements, plus the six model pairs' costs; pairs of
+            // arrangements that cannot match add no similarity.
+            Assert.Equal(5.484, cost, 3);
+            Assert.True(k >= 2);
 
             List<ComponentGraph> graphs = view.currGraphs2Process;
             Assert.Equal(new[] { 8, 6, 8, 6 }, graphs.Select(g => g.meshComponents.Count));
@@ -87,6 +91,39 @@ namespace SmartArrangement.Tests
             Assert.Contains(@"no dat file available @..\..\..\data\TOY_PLANE.dat", Output());
             Assert.Null(other.currGraphs2Process);
             Assert.Same(before, view.currGraphs2Process);
+        }
+
+        int NodesLeftOfTwelveStackedBoxes()
+        {
+            ComponentGraph g = Support.Graph(Enumerable.Range(0, 12).Select(i => new[] { 0, i, 0, 1.0, 1, 1 }).ToArray(),
+                Enumerable.Range(0, 11).Select(i => new[] { i, i + 1, 1 }).ToArray());
+            view.SimplifyGraph(g);
+            return g.nodes.Count;
+        }
+
+        [Fact]
+        public void APlaneCategoryWithoutArrangementsLeavesNoneAndNoLimitBehind()
+        {
+            // Planes of two parts have no arrangement to find; a plane keeps at most 8 nodes.
+            string planes = Path.Combine("..", "..", "..", "data", "TOY_PLANE.dat");
+            double[][] plane = { new[] { 0, 0, 0, 1.0, 0.2, 1 }, new[] { 0, 0.2, 0, 0.2, 0.2, 2 } };
+            Support.WriteDat(planes, plane, plane);
+            ToolStripComboBox category = Support.FindAll<ToolStrip>(form)[0].Items.OfType<ToolStripComboBox>().First();
+            try
+            {
+                category.SelectedItem = ClassName.TOY_PLANE;
+                Support.Item(form, "Process").PerformClick();
+                Assert.EndsWith("[final K = -1]", Output().TrimEnd());
+                Assert.All(Support.FindAll<FlowLayoutPanel>(form)[0].Controls.Cast<NailView>(), t => Assert.Null(t.finalArrangement));
+                Assert.Equal(8, NodesLeftOfTwelveStackedBoxes());
+            }
+            finally
+            {
+                File.Delete(planes);
+                category.SelectedItem = ClassName.CHAIR;
+                Support.Item(form, "Process").PerformClick();
+            }
+            Assert.Equal(10, NodesLeftOfTwelveStackedBoxes());
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using MyGeometry;
@@ -142,6 +144,55 @@ namespace SmartArrangement.Tests
             g.RemoveSymmetryEdges();
             g.StoreOriginalNodes();
             return g;
+        }
+
+        /// <summary>
+        /// Writes a category file in the README's format: one model per list of boxes (centre,
+        /// size), each box held up by the one before it.
+        /// </summary>
+        public static void WriteDat(string path, params double[][][] models)
+        {
+            List<Mesh> boxes = new List<Mesh>();
+            foreach (double[] b in models.SelectMany(m => m))
+            {
+                boxes.Add(BoxMesh(new Vector3d(b[0], b[1], b[2]), new Vector3d(b[3], b[4], b[5])));
+            }
+            using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(boxes.Count);
+                boxes.ForEach(m => WriteMesh(w, m.VertexPos, m.FaceIndex));
+                w.Write(models.Length);
+                for (int g = 0, first = 0; g < models.Length; first += models[g++].Length)
+                {
+                    List<Mesh> parts = boxes.GetRange(first, models[g].Length);
+                    WriteMesh(w, parts.SelectMany(m => m.VertexPos).ToArray(), parts.SelectMany((m, i) => m.FaceIndex.Select(f => f + 8 * i)).ToArray());
+                }
+                w.Write(models.Length);
+                for (int g = 0, first = 0; g < models.Length; first += models[g++].Length)
+                {
+                    w.Write(g);
+                    w.Write(models[g].Length);
+                    for (int i = 0; i < models[g].Length; i++)
+                    {
+                        w.Write(first + i);
+                        Array.ForEach(models[g][i], w.Write);
+                    }
+                    w.Write(models[g].Length - 1);
+                    for (int i = 1; i < models[g].Length; i++)
+                    {
+                        Array.ForEach(new[] { i - 1, i, 1 }, w.Write);
+                    }
+                }
+                Array.ForEach(models, m => w.Write(0));
+            }
+        }
+
+        static void WriteMesh(BinaryWriter w, double[] v, int[] f)
+        {
+            w.Write(v.Length / 3);
+            w.Write(f.Length / 3);
+            Array.ForEach(v, w.Write);
+            Array.ForEach(f, w.Write);
         }
 
         // A chair: legs 0-3 (0|1 and 2|3 mirrored), seat 4, back 5; with arms 6|7 on the seat.

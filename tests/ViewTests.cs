@@ -52,6 +52,17 @@ namespace SmartArrangement.Tests
                 Assert.True(MeshView.currTransformation.ToArray()[5] > before);
                 MeshView.currTransformation = Matrix4d.IdentityMatrix();
             }
+
+            // A drag on a thumbnail turns the shared view and stays after the release.
+            NailView thumbnail = new NailView();
+            using (Form f = Support.Host(thumbnail))
+            {
+                Support.Mouse(thumbnail, "down", MouseButtons.Left, 100, 100);
+                Support.Mouse(thumbnail, "move", MouseButtons.Left, 140, 110);
+                Support.Mouse(thumbnail, "up", MouseButtons.Left, 140, 110);
+                Assert.NotEqual(1, MeshView.currTransformation.ToArray()[0], 6);
+                MeshView.currTransformation = Matrix4d.IdentityMatrix();
+            }
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-/* Stand-in for the two Win32 calls NailView.BuildFont makes (gdi32 SelectObject,
+/* Stand-in for the Win32 calls NailView.BuildFont makes (gdi32 SelectObject and DeleteObject,
    opengl32 wglUseFontBitmaps), for Mono on X11/GLX. Built into libwinshim.so. */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
@@ -9,6 +9,13 @@ void *SelectObject(void *hdc, void *obj)
 {
     (void)hdc;
     return obj;
+}
+
+/* There are no GDI objects here, so there is nothing to free. */
+int DeleteObject(void *obj)
+{
+    (void)obj;
+    return 1;
 }
 
 /* Builds bitmap display lists from the core X font "fixed" into the current context.
