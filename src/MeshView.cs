@@ -2010,7 +2010,7 @@ namespace SmartArrangement
             }
 
             List<PA> allPartArrangements = new List<PA>();
-            int spaIndex = 0;
+            int paIndex = 0;
             foreach (ComponentGraph g in graphs)
             {
                 if (g.allPartArrangements == null)
@@ -2018,9 +2018,9 @@ namespace SmartArrangement
 
                 allPartArrangements.AddRange(g.allPartArrangements);
                 // PA.index must be unique across all graphs, because it addresses rows of M2.
-                foreach (PA spa in g.allPartArrangements)
+                foreach (PA pa in g.allPartArrangements)
                 {
-                    spa.index = spaIndex++;
+                    pa.index = paIndex++;
                 }
             }
 
@@ -2028,7 +2028,7 @@ namespace SmartArrangement
             //list spairwise arrangement with their bigram combinatorial descriptor
             List<SPA> allPairwiseArrangements = new List<SPA>();
 
-            int sparchIndex = 0;
+            int spaIndex = 0;
             foreach (ComponentGraph g in graphs)
             {
                 if (g.allPairArrangements == null)
@@ -2038,7 +2038,7 @@ namespace SmartArrangement
                 // SPA.index is global across graphs, because M1 is indexed by it.
                 foreach (SPA spa in g.allPairArrangements)
                 {
-                    spa.index = sparchIndex++;
+                    spa.index = spaIndex++;
                 }
             }
 

@@ -309,10 +309,10 @@ namespace SmartArrangement
                         {
                             // Either the cluster id or the part colour index selects the palette
                             // entry. A negative value has no entry, so it throws.
-                            int clusterId = MeshView.ShowClusterColor ? vertex.clusterId : vertex.colorIndex;
-                            if (clusterId < 0)
+                            int colorIndex = MeshView.ShowClusterColor ? vertex.clusterId : vertex.colorIndex;
+                            if (colorIndex < 0)
                                 throw new System.Exception();
-                            DrawFlatShaded(cuboid.mesh, HelperFunction.colorMall[clusterId]);
+                            DrawFlatShaded(cuboid.mesh, HelperFunction.colorMall[colorIndex]);
                         }
                     }
                 }
