@@ -352,8 +352,8 @@ namespace SmartArrangement
             //投影矩阵
             Gl.glMatrixMode(Gl.GL_PROJECTION);
             Gl.glLoadIdentity();
-            Gl.glOrtho(0.0f, (double)1.0f,
-                        0.0f, (double)1.0f,
+            Gl.glOrtho(0.0, 1.0,
+                        0.0, 1.0,
                         -1.0, 1.0);
 
         }

@@ -61,7 +61,7 @@ namespace SmartArrangement
                 10f,
                 FontStyle.Bold,
                 GraphicsUnit.Point,
-                ((byte)(0)));
+                0);
 
             // This reserves 128 consecutive display lists, one per character code 0 to 127.
             // Character n is drawn by list fontBase + n.
@@ -377,7 +377,7 @@ namespace SmartArrangement
         void InitOpenGL()
         {
             Color ClearColor = SystemColors.Control;
-            Gl.glClearColor((float)ClearColor.R / 255.0f, (float)ClearColor.G / 255.0f, (float)ClearColor.B / 255.0f, 0f);
+            Gl.glClearColor(ClearColor.R / 255.0f, ClearColor.G / 255.0f, ClearColor.B / 255.0f, 0f);
             Gl.glShadeModel(Gl.GL_SMOOTH);
 
             Gl.glClearDepth(1.0f);
@@ -603,7 +603,7 @@ namespace SmartArrangement
 
             Gl.glEnable(Gl.GL_LINE_SMOOTH);
             Gl.glHint(Gl.GL_LINE_SMOOTH_HINT, Gl.GL_NICEST);
-            Gl.glColor3ub((byte)(0x5c), (byte)(0x5c), (byte)(0x5c));
+            Gl.glColor3ub(0x5c, 0x5c, 0x5c);
             Gl.glLineWidth(1f);
             Gl.glBegin(Gl.GL_LINES);
             foreach (Polygon p in cuboid.polygons)
