@@ -519,11 +519,10 @@ namespace SmartArrangement
         {
            
             List<MeshComponent> components = new List<MeshComponent>();
-            Mesh mesh = m;
 
-            int vCount = mesh.VertexCount;
+            int vCount = m.VertexCount;
             bool[] marker = new bool[vCount];
-            double[] pos = mesh.VertexPos;
+            double[] pos = m.VertexPos;
             for (int i = 0; i < vCount; i++)
             {
                 if (!marker[i])
@@ -537,7 +536,7 @@ namespace SmartArrangement
                     {
                         int ti = q.Dequeue();
                         indices.Add(ti);
-                        int[] adj = mesh.AdjVV[ti];
+                        int[] adj = m.AdjVV[ti];
                         foreach (var j in adj)
                         {
                             if (!marker[j])
@@ -550,7 +549,7 @@ namespace SmartArrangement
                     Set<int> faceIndices = new Set<int>();
                     foreach (var ti in indices)
                     {
-                        foreach (var f in mesh.AdjVF[ti])
+                        foreach (var f in m.AdjVF[ti])
                         {
                             faceIndices.Add(f);
                         }
@@ -1073,8 +1072,7 @@ namespace SmartArrangement
                 n.edges = newEdges;
             }
 
-            int nc = neighbors.Count;
-            for (int i = 0, ie = nc; i < ie - 1; i++)
+            for (int i = 0, ie = neighbors.Count; i < ie - 1; i++)
             {
                 var a = neighbors[i];
                 for (int j = i + 1; j < ie; j++)

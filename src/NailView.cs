@@ -262,8 +262,6 @@ namespace SmartArrangement
                 initFont = true;
             }
 
-            Color ClearColor = SystemColors.Control;
-
             if (DesignMode)
             {
                 base.OnPaint(e);
